@@ -38,7 +38,8 @@ namespace System.Data.OleDb
                     while (reader.Read())
                     {
                         var row = new object[reader.FieldCount];
-                        reader.GetValues(row);
+                        for (int i = 0; i < row.Length; i++)
+                            row[i] = reader.GetValue(i);
                         rows.Add(row);
                     }
                     Sheets.Add(new KeyValuePair<string, List<object[]>>(reader.Name, rows));
