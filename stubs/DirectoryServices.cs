@@ -48,7 +48,7 @@ namespace System.DirectoryServices
             get
             {
                 Bind();
-                if (Username != null && !computer.Elements("User").Any(u => Is(u, Username) && (string)u.Attribute("Password") == Password))
+                if (Username != null && !computer.Elements("User").Any(u => HasName(u, Username) && (string)u.Attribute("Password") == Password))
                     throw new COMException("The user name or password is incorrect.", unchecked((int)0x8007052E));
                 return (string)computer.Attribute("Guid");
             }
@@ -67,7 +67,7 @@ namespace System.DirectoryServices
                 case "Members":
                     return Bind().Elements("Member").Select(m => new DirectoryEntry(computer, Account(computer, "User", m.Value))).ToList();
                 case "Groups":
-                    return computer.Elements("Group").Where(g => g.Elements("Member").Any(m => Is(Bind(), m.Value)))
+                    return computer.Elements("Group").Where(g => g.Elements("Member").Any(m => HasName(Bind(), m.Value)))
                         .Select(g => new DirectoryEntry(computer, g)).ToList();
                 case "Add":
                 case "Remove":
@@ -93,7 +93,7 @@ namespace System.DirectoryServices
         {
             if (element.Parent == null)
             {
-                if (string.IsNullOrEmpty(Name) || computer.Elements().Any(a => Is(a, Name)))
+                if (string.IsNullOrEmpty(Name) || computer.Elements().Any(a => HasName(a, Name)))
                     throw new COMException("The account name is empty or already in use.", unchecked((int)0x800708B0));
                 computer.Add(element);
             }
@@ -111,13 +111,13 @@ namespace System.DirectoryServices
 
         internal static XElement Account(XElement computer, string schemaClassName, string name)
         {
-            XElement account = computer.Elements().FirstOrDefault(a => a.Name.LocalName.Equals(schemaClassName, StringComparison.OrdinalIgnoreCase) && Is(a, name));
+            XElement account = computer.Elements().FirstOrDefault(a => a.Name.LocalName.Equals(schemaClassName, StringComparison.OrdinalIgnoreCase) && HasName(a, name));
             if (account == null)
                 throw new COMException("The " + schemaClassName.ToLower() + " name could not be found.", unchecked((int)0x800708AC));
             return account;
         }
 
-        internal static bool Is(XElement account, string name)
+        internal static bool HasName(XElement account, string name)
         {
             return string.Equals((string)account.Attribute("Name"), name, StringComparison.OrdinalIgnoreCase);
         }
