@@ -81,7 +81,7 @@ namespace System.Data.OleDb
             int width = sheet.Value.Count > 0 ? sheet.Value[0].Length : 0;
             for (int i = 0; i < width; i++)
             {
-                string column = header && sheet.Value.Count > 0 ? Convert.ToString(sheet.Value[0][i], CultureInfo.InvariantCulture) : "";
+                string column = header ? Convert.ToString(sheet.Value[0][i], CultureInfo.InvariantCulture) : "";
                 table.Columns.Add(string.IsNullOrEmpty(column) || table.Columns.Contains(column) ? "F" + (i + 1) : column);
             }
             foreach (object[] row in sheet.Value.Skip(header ? 1 : 0))
