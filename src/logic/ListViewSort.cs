@@ -31,16 +31,14 @@ namespace Authority.logic
             int result;
             decimal deciTest;
             DateTime dateTest;
-            // The type is chosen from x alone. If y does not parse the same way, the Parse calls
-            // below throw.
-            bool numbers = decimal.TryParse(((ListViewItem)x).SubItems[col].Text, out deciTest);
-            bool dates = DateTime.TryParse(((ListViewItem)x).SubItems[col].Text, out dateTest);
+            // The type is chosen from both x and y. A pair that does not parse the same way is
+            // compared as text.
+            bool numbers = decimal.TryParse(((ListViewItem)x).SubItems[col].Text, out deciTest) && decimal.TryParse(((ListViewItem)y).SubItems[col].Text, out deciTest);
+            bool dates = DateTime.TryParse(((ListViewItem)x).SubItems[col].Text, out dateTest) && DateTime.TryParse(((ListViewItem)y).SubItems[col].Text, out dateTest);
             if (numbers && order != SortOrder.Descending)
             {
-                // A decimal test is followed by int.Parse, so values like "1.5" or values too
-                // large for an int pass the check and then throw.
-                decimal num1 = (decimal)int.Parse(((ListViewItem)x).SubItems[col].Text);
-                decimal num2 = (decimal)int.Parse(((ListViewItem)y).SubItems[col].Text);
+                decimal num1 = decimal.Parse(((ListViewItem)x).SubItems[col].Text);
+                decimal num2 = decimal.Parse(((ListViewItem)y).SubItems[col].Text);
                 if (num2 > num1 && order != SortOrder.Descending)
                     return result = -1;
                 else if (num2 < num1)
@@ -62,8 +60,8 @@ namespace Authority.logic
             {
                 if (numbers)
                 {
-                    int num1 = int.Parse(((ListViewItem)x).SubItems[col].Text);
-                    int num2 = int.Parse(((ListViewItem)y).SubItems[col].Text);
+                    decimal num1 = decimal.Parse(((ListViewItem)x).SubItems[col].Text);
+                    decimal num2 = decimal.Parse(((ListViewItem)y).SubItems[col].Text);
                     if (num1 > num2) result = 1;
 
                     else if (num1 < num2)
