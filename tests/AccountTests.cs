@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.DirectoryServices;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
@@ -56,6 +57,25 @@ namespace Authority.Tests
             Assert.Equal("停用", Row(Utility.PutLVforUser, "Guest")[3]);
             Utility.UsersofGroup(Domain, "Guests");
             Assert.Equal("停用", Row(Utility.PutLVforUser, "Guest")[3]);
+        }
+
+        // Disabled accounts: a normal one, one without "password never expires", one whose
+        // password can't be changed. Every view shows them disabled.
+        [Theory]
+        [InlineData(66051)]
+        [InlineData(515)]
+        [InlineData(66115)]
+        public void EveryViewShowsADisabledUserDisabled(int flags)
+        {
+            DirectoryEntry entry = new DirectoryEntry(Domain).Children.Find(user, "User");
+            entry.Invoke("Put", new object[] { "UserFlags", flags });
+            entry.CommitChanges();
+            Utility.UserList(Domain);
+            Assert.Equal("停用", Row(Utility.PutLVforUser, user)[3]);
+            Utility.UsersofGroup(Domain, group);
+            Assert.Equal("停用", Row(Utility.PutLVforUser, user)[3]);
+            Utility.SearchofUser(Domain, user);
+            Assert.Equal("停用", Row(Utility.PutLVforUser, user)[3]);
         }
 
         [Fact]

@@ -62,7 +62,7 @@ namespace Authority.logic
                     // The status comes from the decimal text of UserFlags starting at the fourth
                     // character, not from bit tests. Values shorter than three digits make
                     // Substring throw.
-                    if (userflag.Substring(3) == "51" || userflag.Substring(3) == "83" || userflag == "515")
+                    if (userflag.Substring(3) == "51" || userflag.Substring(3) == "83" || userflag.Substring(3) == "15" || userflag.Substring(3) == "47" || userflag == "515")
                     {
                         userflag = "停用";
                     }
@@ -104,8 +104,8 @@ namespace Authority.logic
             DirectoryEntry entry = new DirectoryEntry(domain);
             Name.Clear();
             string userflag = "";
-            // The suffix checks here and in SearchofUser use different endings from UserList, so
-            // the same account can show a different status depending on which view lists it.
+            // The suffix checks here and in SearchofUser use the same endings as UserList, so an
+            // account shows the same status in every view.
             DirectoryEntry childEntry = entry.Children.Find(group, "group");
             if (childEntry != null)
             {
@@ -120,7 +120,7 @@ namespace Authority.logic
                     if (userEntry.SchemaClassName == "User")
                     {
                         userflag = userEntry.Properties["UserFlags"].Value.ToString();
-                        if (userflag.Substring(3) == "15" || userflag.Substring(3) == "83" || userflag.Substring(3) == "47")
+                        if (userflag.Substring(3) == "15" || userflag.Substring(3) == "83" || userflag.Substring(3) == "47" || userflag.Substring(3) == "51" || userflag == "515")
                         {
                             userflag = "停用";
                         }
@@ -267,7 +267,7 @@ namespace Authority.logic
             string userflag ="";
             userflag = childEntry.Properties["UserFlags"].Value.ToString();          
 
-            if (userflag.Substring(3) == "15" || userflag.Substring(3) == "83" || userflag.Substring(3) == "47")
+            if (userflag.Substring(3) == "15" || userflag.Substring(3) == "83" || userflag.Substring(3) == "47" || userflag.Substring(3) == "51" || userflag == "515")
             {
                 userflag = "停用";
             }
