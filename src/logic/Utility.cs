@@ -191,16 +191,15 @@ namespace Authority.logic
                         if (userEntry.Name == user)
                         {
                             strFind = "成功";
-                            childEntry.Close();
-                            entry.Close();
                             break;
                         }
                     }
                 }
+                childEntry.Close();
+                entry.Close();
             }
             else
             {
-                childEntry.Close();
                 entry.Close();
                 strFind = "失敗";
             }
