@@ -545,6 +545,7 @@ namespace Authority.logic
                                     lv6.Items.Add(lvi);                                            
                             }                      
                      }                   
+                     entry.Close();
                 }
             }
             // The returned array holds only the last match, or nulls if nothing matched.
@@ -579,6 +580,7 @@ namespace Authority.logic
                             lv6.Items.Add(lvi);
                         }
                     }
+                    entry.Close();
                 }
             }
             return arr;
