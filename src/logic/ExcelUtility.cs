@@ -54,8 +54,14 @@ namespace Authority.logic
             OleDbDataAdapter adapter = new OleDbDataAdapter();
             DataSet dataSet = new DataSet();
             adapter.SelectCommand = cmd;
-            adapter.Fill(dataSet);
-            connection.Close();
+            try
+            {
+                adapter.Fill(dataSet);
+            }
+            finally
+            {
+                connection.Close();
+            }
             return dataSet;
         }
 
@@ -75,8 +81,14 @@ namespace Authority.logic
 
             DataSet dataSet = new DataSet();
             adapter.SelectCommand = cmd;
-            adapter.Fill(dataSet);
-            connection.Close();
+            try
+            {
+                adapter.Fill(dataSet);
+            }
+            finally
+            {
+                connection.Close();
+            }
 
             return dataSet;
         }
