@@ -20,14 +20,12 @@ namespace Authority.logic
         /// </summary>
         public static DataSet ReadExcel(string path)
         {
-            string strconn = null;
-            strconn = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source= " + path + "; Extended Properties='Excel 8.0;HDR=YES;IMEX=1'";
+            string strconn = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source= " + path + "; Extended Properties='Excel 8.0;HDR=YES;IMEX=1'";
             OleDbConnection connection = new OleDbConnection(strconn);
             connection.Open();
             // Lists only TABLE schema entries, so sheet names and named ranges both appear here,
             // each as the third item of a row.
             DataTable sheetsName = connection.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, new object[] { null, null, null, "TABLE" });
-            OleDbSchemaGuid schemaGuid = new OleDbSchemaGuid();
             string firstSheetName = null;
             int index;
             // Stops at the first name that, cut after its "$", is not empty, does not contain
@@ -71,8 +69,7 @@ namespace Authority.logic
         /// </summary>
         public static DataSet ReadAgain(string path,string sheet)
         {
-            string strconn = null;
-            strconn = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source= " + path + "; Extended Properties=Excel 8.0;";
+            string strconn = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source= " + path + "; Extended Properties=Excel 8.0;";
             OleDbConnection connection = new OleDbConnection(strconn);
             connection.Open();
 

@@ -40,11 +40,11 @@ namespace Authority.logic
                 decimal num1 = decimal.Parse(((ListViewItem)x).SubItems[col].Text);
                 decimal num2 = decimal.Parse(((ListViewItem)y).SubItems[col].Text);
                 if (num2 > num1 && order != SortOrder.Descending)
-                    return result = -1;
+                    return -1;
                 else if (num2 < num1)
-                    return result = 1;
+                    return 1;
                 else
-                    return result = 0;
+                    return 0;
             }
             else if (dates)
             {

@@ -263,8 +263,7 @@ namespace Authority.logic
             DirectoryEntry entry = new DirectoryEntry(domain);
             Name.Clear();
             DirectoryEntry childEntry = entry.Children.Find(user, "User");
-            string userflag ="";
-            userflag = childEntry.Properties["UserFlags"].Value.ToString();          
+            string userflag = childEntry.Properties["UserFlags"].Value.ToString();          
 
             if (userflag.Substring(3) == "15" || userflag.Substring(3) == "83" || userflag.Substring(3) == "47" || userflag.Substring(3) == "51" || userflag == "515")
             {
@@ -469,10 +468,9 @@ namespace Authority.logic
             bool isModified;
             DirectoryInfo dInfo = new DirectoryInfo(path);//获取文件夹描述
             DirectorySecurity dSecurity = dInfo.GetAccessControl();//获取文件夹的安全设置
-            InheritanceFlags IFlags = InheritanceFlags.None;//表示不被子对象继承
             // Inheritance is set to both containers and files, so subfolders and files inherit the
             // rule.
-            IFlags = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
+            InheritanceFlags IFlags = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
             FileSystemAccessRule addRule = new FileSystemAccessRule(gp, Rights, IFlags, PropagationFlags.None, AccessControlType.Allow);
             // Add merges the rule with any existing Allow rule for the same group instead of
             // replacing it.
