@@ -135,10 +135,10 @@ namespace Authority.logic
                     string gp0 = DateTime.Now.ToString("yyyyMMdd_HHmmss_") + increment.ToString();
                     for (int i = 0; i < lv3.Items.Count; i++)
                     {
-                        string id = lv3.Items[i].SubItems[0].Text.ToString().Trim();
-                        string fname = lv3.Items[i].SubItems[1].Text.ToString().Trim();
-                        string path = lv3.Items[i].SubItems[3].Text.ToString().Trim();
-                        string autho = lv3.Items[i].SubItems[4].Text.ToString().Trim();
+                        string id = lv3.Items[i].SubItems[0].Text.Trim();
+                        string fname = lv3.Items[i].SubItems[1].Text.Trim();
+                        string path = lv3.Items[i].SubItems[3].Text.Trim();
+                        string autho = lv3.Items[i].SubItems[4].Text.Trim();
                         // The first row always creates a group, even when its permission is "移除".
                         // Later rows skip "移除".
                         if (i == 0)
@@ -154,15 +154,15 @@ namespace Authority.logic
                         // the previous row. This only gives one group per combination if the input
                         // is sorted by those columns. Joining the strings means "ab"+"c" and
                         // "a"+"bc" compare as equal.
-                        if ((path + autho != lv3.Items[i - 1].SubItems[3].Text.ToString().Trim() + lv3.Items[i - 1].SubItems[4].Text.ToString().Trim()) && lv3.Items[i].SubItems[4].Text.ToString().Trim() != "移除")
+                        if ((path + autho != lv3.Items[i - 1].SubItems[3].Text.Trim() + lv3.Items[i - 1].SubItems[4].Text.Trim()) && lv3.Items[i].SubItems[4].Text.Trim() != "移除")
                         {
                             increment++;
                             string gp1 = DateTime.Now.ToString("yyyyMMdd_HHmmss_") + increment.ToString();
-                            Utility.CreateGroup(Domain, gp1, lv3.Items[i].SubItems[3].Text.ToString().Trim());
-                            Utility.AddUserToGroup(Domain, lv3.Items[i].SubItems[1].Text.ToString().Trim(), gp1);
+                            Utility.CreateGroup(Domain, gp1, lv3.Items[i].SubItems[3].Text.Trim());
+                            Utility.AddUserToGroup(Domain, lv3.Items[i].SubItems[1].Text.Trim(), gp1);
                             GroupList.Add(gp1);
-                            AuthoList.Add(lv3.Items[i].SubItems[4].Text.ToString().Trim());
-                            PathList.Add(lv3.Items[i].SubItems[3].Text.ToString().Trim());
+                            AuthoList.Add(lv3.Items[i].SubItems[4].Text.Trim());
+                            PathList.Add(lv3.Items[i].SubItems[3].Text.Trim());
                             // The next rows with the same combination are added to this group.
                             gp0 = gp1;
                             continue;
@@ -170,7 +170,7 @@ namespace Authority.logic
                         // A "移除" row on the same combination as the previous row adds no one. A
                         // "移除" row with a different combination also skips the new-group branch,
                         // so gp0 stays on the earlier group.
-                        if ((path + autho == lv3.Items[i - 1].SubItems[3].Text.ToString().Trim() + lv3.Items[i - 1].SubItems[4].Text.ToString().Trim()) && lv3.Items[i].SubItems[4].Text.ToString().Trim() != "移除")
+                        if ((path + autho == lv3.Items[i - 1].SubItems[3].Text.Trim() + lv3.Items[i - 1].SubItems[4].Text.Trim()) && lv3.Items[i].SubItems[4].Text.Trim() != "移除")
                         {
                             Utility.AddUserToGroup(Domain, fname, gp0);
                         }

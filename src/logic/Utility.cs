@@ -32,7 +32,7 @@ namespace Authority.logic
             string guid = "";
             rootEntry.Username = admin;
             rootEntry.Password = pw;
-            guid = rootEntry.NativeGuid.ToString();
+            guid = rootEntry.NativeGuid;
             if (guid != string.Empty)
             {
                 rootEntry.Close();         
@@ -72,7 +72,7 @@ namespace Authority.logic
                     }
                     else
                         userflag = "啟用";
-                    Name.Add(entry.Name.ToString());
+                    Name.Add(entry.Name);
                     Name.Add(entry.Properties["FullName"].Value.ToString());
                     Name.Add(entry.Properties["Description"].Value.ToString());
                     Name.Add(userflag);  
@@ -92,7 +92,7 @@ namespace Authority.logic
             {
                 if (entry.SchemaClassName == "Group")
                 {
-                    Name.Add(entry.Name.ToString());
+                    Name.Add(entry.Name);
                     Name.Add(entry.Properties["Description"].Value.ToString());            
                 }
             }
@@ -157,7 +157,7 @@ namespace Authority.logic
                     DirectoryEntry groupEntry = new DirectoryEntry(member);
                     if (groupEntry.SchemaClassName == "Group")
                     {
-                        Name.Add(groupEntry.Name.ToString());
+                        Name.Add(groupEntry.Name);
                         Name.Add(groupEntry.Properties["Description"].Value.ToString());
                     }
                 }
@@ -238,7 +238,7 @@ namespace Authority.logic
             // leaves the account created.
             if (groupEntry.Name != string.Empty)
             {
-              groupEntry.Invoke("Add", new object[] { childEntry.Path.ToString() });
+              groupEntry.Invoke("Add", new object[] { childEntry.Path });
               groupEntry.CommitChanges();
             }
             groupEntry.Close();
@@ -290,7 +290,7 @@ namespace Authority.logic
             DirectoryEntry entry = new DirectoryEntry(domain);
             Name.Clear();
             DirectoryEntry childEntry = entry.Children.Find(group, "group");
-            Name.Add(childEntry.Name.ToString());
+            Name.Add(childEntry.Name);
             Name.Add(childEntry.Properties["Description"].Value.ToString());
             childEntry.Close();
             entry.Close();
@@ -320,7 +320,7 @@ namespace Authority.logic
                 DirectoryEntry entry = new DirectoryEntry(domain);
                 DirectoryEntry childEntry = entry.Children.Find(group, "group");
                 DirectoryEntry userEntry = entry.Children.Find(user, "User");
-                childEntry.Invoke("Remove", new object[] { userEntry.Path.ToString() });
+                childEntry.Invoke("Remove", new object[] { userEntry.Path });
                 childEntry.CommitChanges();
                 userEntry.Close();
                 childEntry.Close();
@@ -336,7 +336,7 @@ namespace Authority.logic
             DirectoryEntry entry = new DirectoryEntry(domain);
             DirectoryEntry childEntry = entry.Children.Find(group, "group");
             DirectoryEntry userEntry = entry.Children.Find(user, "User");
-            childEntry.Invoke("Add", new object[] { userEntry.Path.ToString() });
+            childEntry.Invoke("Add", new object[] { userEntry.Path });
             childEntry.CommitChanges();
             userEntry.Close();
             childEntry.Close();
@@ -417,10 +417,10 @@ namespace Authority.logic
             string[] arr = new string[4];
             for (int i =0;i<result.Count;i+=4)
             {
-                arr[0] = result[i].ToString();
-                arr[1] = result[i+1].ToString();
-                arr[2] = result[i+2].ToString();
-                arr[3] = result[i+3].ToString();
+                arr[0] = result[i];
+                arr[1] = result[i+1];
+                arr[2] = result[i+2];
+                arr[3] = result[i+3];
                 var lvi = new ListViewItem(arr);
                 lv.Items.Add(lvi);   
             }
@@ -432,8 +432,8 @@ namespace Authority.logic
             string[] arr = new string[2];
             for (int i = 0; i < result.Count; i += 2)
             {
-                arr[0] = result[i].ToString();
-                arr[1] = result[i + 1].ToString();
+                arr[0] = result[i];
+                arr[1] = result[i + 1];
                 var lvi = new ListViewItem(arr);
                 lv.Items.Add(lvi);
             }
