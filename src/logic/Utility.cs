@@ -489,10 +489,10 @@ namespace Authority.logic
                 DirectorySecurity dSecurity = directoryInfo.GetAccessControl();
                 var accessRuleAllow = new FileSystemAccessRule(name, FileSystemRights.FullControl, AccessControlType.Allow);
                 var accessRuleDeny = new FileSystemAccessRule(name, FileSystemRights.FullControl, AccessControlType.Deny);
-                var noInheritanceFlags = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
-                var noPropagation = PropagationFlags.NoPropagateInherit | PropagationFlags.InheritOnly;
+                var inheritanceFlags = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
+                var propagationFlags = PropagationFlags.NoPropagateInherit | PropagationFlags.InheritOnly;
                 // The factory's result is thrown away, so this line does not change dSecurity.
-                dSecurity.AccessRuleFactory(account, (int)(FileSystemRights.FullControl & ~FileSystemRights.Synchronize), false, noInheritanceFlags, noPropagation, AccessControlType.Allow);
+                dSecurity.AccessRuleFactory(account, (int)(FileSystemRights.FullControl & ~FileSystemRights.Synchronize), false, inheritanceFlags, propagationFlags, AccessControlType.Allow);
 
                 // Removes every Allow and then every Deny entry for the account, whatever rights
                 // they carry. Inherited entries cannot be removed this way.
