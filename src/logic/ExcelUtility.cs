@@ -135,7 +135,6 @@ namespace Authority.logic
                     string gp0 = DateTime.Now.ToString("yyyyMMdd_HHmmss_") + increment.ToString();
                     for (int i = 0; i < lv3.Items.Count; i++)
                     {
-                        string id = lv3.Items[i].SubItems[0].Text.Trim();
                         string fname = lv3.Items[i].SubItems[1].Text.Trim();
                         string path = lv3.Items[i].SubItems[3].Text.Trim();
                         string autho = lv3.Items[i].SubItems[4].Text.Trim();
